@@ -106,6 +106,10 @@ namespace WCF_VELMERA_SolvaLia.Entidades
         public bool EsActividadPrimaria { get; set; }
     }
 
+    public class Solicitante
+    {
+    }
+
     public class LoginRequest
     {
         public string UserName { get; set; }

@@ -12,6 +12,7 @@ namespace WCF_VELMERA_SolvaLia.Utils
     {
         private Type clasName = typeof(AutenticateUsers);
         private HttpClient _Client = new HttpClient();
+        public HttpClient Client => _Client;
         string BaseURI = ConfigurationManager.AppSettings["BaseURI"];
 
         public AutenticateUsers()

@@ -11,7 +11,7 @@ namespace WCF_VELMERA_SolvaLia.Utils
 {
     public class iDatosTramites
     {
-        Logger logger = LogManager.GetCurrentClassLogger();
+        NLog.Logger logger = LogManager.GetCurrentClassLogger();
         JavaScriptSerializer scriptSerializer = new JavaScriptSerializer();
 
         /// <summary>
