@@ -28,7 +28,8 @@ namespace WCF_VELMERA_SolvaLia.Utils
             try
             {
                 // Every logger built with the same subfolder within the same second gets the same
-                // file name and appends to one file.
+                // file name and appends to one file; while another one holds it open, this one
+                // cannot open it, its writer stays null and it writes nothing.
                 filePath = getFilePath()+ subcarpeta + "\\";
                 if (!Directory.Exists(filePath))
                 {
@@ -46,7 +47,7 @@ namespace WCF_VELMERA_SolvaLia.Utils
         {
             var log = string.Format("[{0:dd/MM/yyyy HH:mm:ss}][{1}]:{2}", DateTime.Now, clase.FullName, msj);
             // The writer is not flushed per line; lines reach disk on Dispose.
-            file.WriteLine(log);
+            file?.WriteLine(log);
         }
 
         public void log(Type clase, IEnumerable<object> lista)
@@ -76,7 +77,7 @@ namespace WCF_VELMERA_SolvaLia.Utils
 
         public void Dispose()
         {
-            file.Dispose();
+            file?.Dispose();
         }
     }
 }
