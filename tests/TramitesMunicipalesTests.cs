@@ -99,6 +99,10 @@ public class TramitesMunicipalesTests
         var desconocido = await servicio.PlanoCatastro("9-999999-000");
         Assert.Equal("Error", desconocido.Respuesta);
         Assert.Contains("404", desconocido.DataRespuesta);
+
+        // Two lookups at once open the sign-in's log file in the same second: the second cannot open it.
+        var juntas = await Task.WhenAll(servicio.PlanoCatastro("1-123456-000"), servicio.PlanoCatastro("1-654321-000"));
+        Assert.All(juntas, r => Assert.Equal("OK", r.Respuesta));
     }
 
     [Fact]
@@ -123,7 +127,9 @@ public class TramitesMunicipalesTests
     [Fact]
     public async Task Host_ResponderOperacionConTarea()
     {
-        var host = WCF_VELMERA_SolvaLia.Host.Program.Abrir();
+        // Opening leaves Mono's WCF transaction, completed on Close, as the ambient one of the opening
+        // thread, where SqlConnection would then refuse to open: the host is opened on a thread of its own.
+        var host = await Task.Factory.StartNew(WCF_VELMERA_SolvaLia.Host.Program.Abrir, TaskCreationOptions.LongRunning);
         try
         {
             var sobre = "<s:Envelope xmlns:s=\"http://schemas.xmlsoap.org/soap/envelope/\"><s:Body><PlanoCatastro xmlns=\"http://tempuri.org/\"><idPredial>1-654321-000</idPredial></PlanoCatastro></s:Body></s:Envelope>";
