@@ -83,7 +83,7 @@ namespace WCF_VELMERA_SolvaLia.Utils
                                 // TasacionId column, otherwise QuerySingle throws and no breakdown
                                 // lines are written.
                                 var id = db.QuerySingle(sqlInstruccion, new { TramiteID = tasacion.IncidentId, Monto = tasacion.MontoTotal });
-                                sqlInstruccion = $"EXEC sp_InsertarTasacionDesglose @TasacionId, @Descripcion, @Monto";
+                                sqlInstruccion = @"EXEC sp_InsertarTasacionDesglose @TasacionId, @Descripcion, @Monto";
 
                                 // A null breakdown list throws here after the total has already
                                 // been inserted, and the method then returns false.
